@@ -222,7 +222,7 @@ namespace Spellmender
             HarmonyMethod guard = new HarmonyMethod(AccessTools.DeclaredMethod(typeof(BlackMagicApiFix), "ServerCraftGuard", null, null));
             // First priority puts the guard ahead of other prefixes on ServerCraft.
             guard.priority = Priority.First;
-            harmony.Patch(target, guard, null, null, null, null);
+            harmony.Patch(target, guard, null, null, null);
         }
 
         /// <summary>
@@ -258,7 +258,7 @@ namespace Spellmender
             HarmonyMethod guard = new HarmonyMethod(AccessTools.DeclaredMethod(typeof(BlackMagicApiFix), "SoupManControllerGuard", null, null));
             // Runs before other postfixes on Awake.
             guard.priority = Priority.First;
-            harmony.Patch(target, null, guard, null, null, null);
+            harmony.Patch(target, null, guard, null, null);
         }
 
         private static void SoupManControllerGuard(object __instance)
