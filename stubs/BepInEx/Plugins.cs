@@ -99,14 +99,12 @@ namespace BepInEx
     /// <summary>Keyboard input; the host presses a key, which is down for the next frame only.</summary>
     public static class UnityInput
     {
+        /// <summary>Reads Unity's own input, so a press reaches the game and the plugins alike.</summary>
         private sealed class Keys : IInputSystem
         {
-            internal readonly System.Collections.Generic.Dictionary<KeyCode, int> pressed =
-                new System.Collections.Generic.Dictionary<KeyCode, int>();
-
             public bool GetKeyDown(KeyCode key)
             {
-                return pressed.TryGetValue(key, out int frame) && frame == Time.frameCount;
+                return Input.GetKeyDown(key);
             }
         }
 
@@ -119,7 +117,7 @@ namespace BepInEx
 
         public static void Press(KeyCode key)
         {
-            keys.pressed[key] = Time.frameCount + 1;
+            EngineLoop.Press(key);
         }
     }
 }

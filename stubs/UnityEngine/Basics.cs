@@ -1,6 +1,6 @@
 /*
  * Stand-in for the Unity engine (UnityEngine.CoreModule), not the engine itself: time, keys,
- * vectors and the console log.
+ * keyboard input, vectors and the console log.
  */
 using System;
 
@@ -20,6 +20,19 @@ namespace UnityEngine
         None = 0,
         Escape = 27,
         F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12
+    }
+
+    /// <summary>Unity's keyboard input: a key the host pressed (EngineLoop.Press) is down for one
+    /// frame.</summary>
+    public static class Input
+    {
+        internal static readonly System.Collections.Generic.Dictionary<KeyCode, int> pressed =
+            new System.Collections.Generic.Dictionary<KeyCode, int>();
+
+        public static bool GetKeyDown(KeyCode key)
+        {
+            return pressed.TryGetValue(key, out int frame) && frame == Time.frameCount;
+        }
     }
 
     public struct Vector3

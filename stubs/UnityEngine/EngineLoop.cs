@@ -35,6 +35,12 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>The host presses a key: Input.GetKeyDown reads it as down in the next frame.</summary>
+        public static void Press(KeyCode key)
+        {
+            Input.pressed[key] = Time.frameCount + 1;
+        }
+
         public static void Frame()
         {
             Time.frameCount++;
