@@ -14,6 +14,7 @@ namespace Spellmender.Tests
         /// <summary>The test-made mods of the shared World.</summary>
         public static void Install(string plugins)
         {
+            OldSpellMods.Spell(plugins, "OldSpell");
         }
 
         /// <summary>Writes plugins/&lt;name&gt;/&lt;name&gt;.dll: a BepInEx plugin class with that GUID
