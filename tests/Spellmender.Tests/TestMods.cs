@@ -15,10 +15,11 @@ namespace Spellmender.Tests
         public static void Install(string plugins)
         {
             RelayTests.MessageMod(plugins);
+            OldSpellMods.Spell(plugins, "OldSpell");
         }
 
         /// <summary>Writes plugins/&lt;name&gt;/&lt;name&gt;.dll: a BepInEx plugin class with that GUID
-        /// that does nothing. Returns the module, so a caller can add to it before writing.</summary>
+        /// that does nothing; extra can add to its module before it is written. Returns the file's path.</summary>
         public static string Plugin(string plugins, string guid, string name, string version = "1.0.0", Action<ModuleDefinition, TypeDefinition> extra = null)
         {
             string dir = Path.Combine(plugins, name);
