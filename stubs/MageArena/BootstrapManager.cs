@@ -5,7 +5,7 @@
 using Steamworks;
 using UnityEngine;
 
-public class BootstrapManager : MonoBehaviour
+public partial class BootstrapManager : MonoBehaviour
 {
     public static BootstrapManager instance { get; private set; }
 

@@ -1,0 +1,24 @@
+/*
+ * Stand-in for the game's own classes (Assembly-CSharp), not the game: BootstrapManager's part
+ * for lobbies and connected players.
+ */
+using System.Collections.Generic;
+using FishNet.Connection;
+using Steamworks;
+using UnityEngine;
+
+public partial class BootstrapManager
+{
+    /// <summary>The connected players: each network connection and its player's SteamID.</summary>
+    public Dictionary<NetworkConnection, CSteamID> NetworkconnectionToSteamID = new Dictionary<NetworkConnection, CSteamID>();
+
+    /// <summary>Disconnects the player on the connection.</summary>
+    public void KickPlayer(NetworkConnection conn)
+    {
+        if (NetworkconnectionToSteamID.TryGetValue(conn, out CSteamID player))
+        {
+            NetworkconnectionToSteamID.Remove(conn);
+            Debug.Log("Kicked player " + player + " (connection " + conn.ClientId + ").");
+        }
+    }
+}
