@@ -18,6 +18,7 @@ public partial class BootstrapManager : MonoBehaviour
     {
         SteamAPI.Init();
         Debug.Log("Steam started.");
+        new GameObject("MainMenu").AddComponent<MainMenuController>();
     }
 
     private void Update()
