@@ -5,7 +5,7 @@
 using Steamworks;
 using UnityEngine;
 
-public class BootstrapManager : MonoBehaviour
+public partial class BootstrapManager : MonoBehaviour
 {
     public static BootstrapManager instance { get; private set; }
 
@@ -18,6 +18,7 @@ public class BootstrapManager : MonoBehaviour
     {
         SteamAPI.Init();
         Debug.Log("Steam started.");
+        new GameObject("MainMenu").AddComponent<MainMenuController>();
     }
 
     private void Update()
