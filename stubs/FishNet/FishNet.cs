@@ -46,6 +46,8 @@ namespace FishNet.Serializing
     {
         private readonly MemoryStream data = new MemoryStream();
         private readonly BinaryWriter writer;
+        /// <summary>Objects sent by reference: in one process they need no network ids.</summary>
+        private readonly List<UnityEngine.Object> objects = new List<UnityEngine.Object>();
 
         public PooledWriter()
         {
@@ -67,20 +69,35 @@ namespace FishNet.Serializing
             writer.Write(value);
         }
 
+        public void WriteVector3(Vector3 value)
+        {
+            writer.Write(value.x);
+            writer.Write(value.y);
+            writer.Write(value.z);
+        }
+
+        public void WriteGameObject(GameObject value)
+        {
+            writer.Write(objects.Count);
+            objects.Add(value);
+        }
+
         internal PooledReader ToReader()
         {
             writer.Flush();
-            return new PooledReader(data.ToArray());
+            return new PooledReader(data.ToArray(), objects);
         }
     }
 
     public class PooledReader
     {
         private readonly BinaryReader reader;
+        private readonly List<UnityEngine.Object> objects;
 
-        internal PooledReader(byte[] data)
+        internal PooledReader(byte[] data, List<UnityEngine.Object> objects)
         {
             reader = new BinaryReader(new MemoryStream(data));
+            this.objects = objects;
         }
 
         public string ReadString()
@@ -96,6 +113,16 @@ namespace FishNet.Serializing
         public int ReadInt32()
         {
             return reader.ReadInt32();
+        }
+
+        public Vector3 ReadVector3()
+        {
+            return new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
+        }
+
+        public GameObject ReadGameObject()
+        {
+            return (GameObject)objects[reader.ReadInt32()];
         }
     }
 }
@@ -168,7 +195,23 @@ namespace FishNet.Object
         private readonly Dictionary<uint, ClientRpcDelegate> observersRpcs = new Dictionary<uint, ClientRpcDelegate>();
         private readonly Dictionary<uint, ClientRpcDelegate> targetRpcs = new Dictionary<uint, ClientRpcDelegate>();
 
-        public bool IsClientInitialized { get; set; }
+        private bool clientInitialized;
+
+        /// <summary>Set when the object's client side starts, which calls OnStartClient.</summary>
+        public bool IsClientInitialized
+        {
+            get { return clientInitialized; }
+            set
+            {
+                bool starting = value && !clientInitialized;
+                clientInitialized = value;
+                if (starting)
+                {
+                    OnStartClient();
+                }
+            }
+        }
+
         public bool IsServerInitialized { get; set; }
         public NetworkConnection Owner { get; set; }
 
@@ -206,6 +249,10 @@ namespace FishNet.Object
         public NetworkConnection LocalConnection
         {
             get { return NetworkManager?.ClientManager.Connection; }
+        }
+
+        public virtual void OnStartClient()
+        {
         }
 
         public void RegisterServerRpc(uint hash, ServerRpcDelegate del)

@@ -11,4 +11,11 @@ public class PlayerMovement : NetworkBehaviour
     private void Awake()
     {
     }
+
+    /// <summary>FishNet calls it when the player's client side starts.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void OnStartClient()
+    {
+        base.OnStartClient();
+    }
 }
