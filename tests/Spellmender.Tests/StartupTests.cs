@@ -14,7 +14,7 @@ namespace Spellmender.Tests
         public void StartWritesEverySettingAndReportsReady()
         {
             string cfg = File.ReadAllText(Path.Combine(World.Root, "BepInEx", "config", "magearena.spellmender.cfg"));
-            foreach (string line in new[] { "[BlackMagicAPI]", "Fix = true", "PatchForOldSpellMods = true", "SpellCastDiagnostics = false",
+            foreach (string line in new[] { "[BlackMagicAPI]", "Fix = true", "PatchForOldSpellMods = true", "SpellCastDiagnostics = true",
                 "[FishUtilities]", "[ModSync]", "LobbyLockKey = F9", "[Steam Join]", "Enabled = true", "Team = Auto",
                 "ShowJoinGame = true", "InviteKey = F8", "[MageConfigurationAPI]", "[Escape Menu]" })
             {

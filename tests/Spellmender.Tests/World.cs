@@ -27,6 +27,9 @@ namespace Spellmender.Tests
         {
             Console.SetOut(log);
             Example.Game.Install(Root);
+            // The player turned the spell-cast diagnostics on, so the World has them too.
+            File.WriteAllText(Path.Combine(Root, "BepInEx", "config", "magearena.spellmender.cfg"),
+                "[BlackMagicAPI]\nSpellCastDiagnostics = true\n");
             TestMods.Install(Path.Combine(Root, "BepInEx", "plugins"));
             Example.Game.Start(Root);
             EngineLoop.Run(1f);
