@@ -44,7 +44,7 @@ namespace Spellmender.Tests
             (MainMenuManager menu, SpellChooser book) = Game();
             book.isSettingPage = true;
             int mark = World.Mark();
-            Escape();
+            World.Press(KeyCode.Escape);
             Assert.True(menu.InGameMenu.activeSelf);
             Assert.False(book.isSettingPage);
             Assert.Contains("spell book stayed in its \"choosing spells\" state after closing; Spellmender opened it", World.Since(mark));
@@ -56,20 +56,20 @@ namespace Spellmender.Tests
             (MainMenuManager menu, SpellChooser book) = Game();
             int mark = World.Mark();
             // The game opens its menu itself; a second toggle by the guard would close it again.
-            Escape();
+            World.Press(KeyCode.Escape);
             Assert.True(menu.InGameMenu.activeSelf);
             // While the spell book shows, Escape is the book's.
             menu.InGameMenu.SetActive(false);
             book.spellselectcanvas.SetActive(true);
-            Escape();
+            World.Press(KeyCode.Escape);
             Assert.False(menu.InGameMenu.activeSelf);
             Assert.DoesNotContain("Spellmender opened it", World.Since(mark));
 
             // The menu script stopped: each press toggles (open, shut), the reason is logged once.
             book.spellselectcanvas.SetActive(false);
             menu.enabled = false;
-            Escape();
-            Escape();
+            World.Press(KeyCode.Escape);
+            World.Press(KeyCode.Escape);
             Assert.False(menu.InGameMenu.activeSelf);
             Assert.Single(Regex.Matches(World.Since(mark), @"Update\) is not running; Spellmender"));
 
@@ -77,12 +77,12 @@ namespace Spellmender.Tests
             menu.enabled = true;
             GameObject.Destroy(book.gameObject);
             EngineLoop.Frame();
-            Escape();
+            World.Press(KeyCode.Escape);
             Assert.True(menu.InGameMenu.activeSelf);
             Assert.Contains("no spell book (SpellChooser) in this game; Spellmender opened it", World.Since(mark));
             // The title screen (no book, no game) is left to the game.
             menu.GameHasStarted = false;
-            Escape();
+            World.Press(KeyCode.Escape);
             Assert.True(menu.InGameMenu.activeSelf);
         }
 
@@ -131,12 +131,6 @@ namespace Spellmender.Tests
             book.blackbackgrounnd = Track(new GameObject(), false);
             book.spellselectcanvas = Track(new GameObject(), false);
             return (menu, book);
-        }
-
-        private static void Escape()
-        {
-            UnityInput.Press(KeyCode.Escape);
-            EngineLoop.Frame();
         }
 
         /// <summary>A game folder with a test mod whose Start plays a game scene: a MainMenuManager

@@ -3,7 +3,6 @@
  * members and their mod lists come from the in-memory Steam, messages through ModSyncUI.
  */
 using System.Linq;
-using BepInEx;
 using FishNet.Connection;
 using Steamworks;
 using UnityEngine;
@@ -35,7 +34,7 @@ namespace Spellmender.Tests
         public void LockKicksConnectedMembersWithOtherMods()
         {
             int mark = World.Mark();
-            Press(KeyCode.F9);
+            World.Press(KeyCode.F9);
             ulong lobby = Host();
             Member(lobby, 21, "Dave", "spellmender 1");
             Member(lobby, 22, "Erin", Mine(lobby));
@@ -43,9 +42,9 @@ namespace Spellmender.Tests
             NetworkConnection erin = new NetworkConnection { ClientId = 4 };
             connections[new NetworkConnection { ClientId = 3 }] = new CSteamID(21);
             connections[erin] = new CSteamID(22);
-            Press(KeyCode.F9);
+            World.Press(KeyCode.F9);
             EngineLoop.Run(0.6f);
-            Press(KeyCode.F9);
+            World.Press(KeyCode.F9);
             string log = Leave(lobby, mark);
             Assert.True(connections.Remove(erin));
             Shown(log, "Info] ModSync: not in a lobby.", "Info] ModSync: lobby unlocked.");
@@ -62,7 +61,7 @@ namespace Spellmender.Tests
             int mark = World.Mark();
             LocalSteam.Enter(lobby, LocalSteam.Me);
             EngineLoop.Run(0.1f);
-            Press(KeyCode.F9);
+            World.Press(KeyCode.F9);
             // Unknown hash, client and host tags: no difference.
             string host = Change(Change(Mine(lobby), "magearena.spellmender", 3, "00000000"), "com.d1gq.black.magic.api", 2, "3.0.1");
             host = Change(Change(host, "com.d1gq.fish.utilities", 3, "?"), "com.magearena.modsync", 2, "9.9");
@@ -86,7 +85,7 @@ namespace Spellmender.Tests
             Assert.DoesNotContain("Carl does not have", World.Since(mark));
             EngineLoop.Run(1f);
             Shown(World.Since(mark), "Warning] ModSync: Carl does not have Spellmender; cannot compare their mods.");
-            Press(KeyCode.F9);
+            World.Press(KeyCode.F9);
             EngineLoop.Run(59f);
             Assert.DoesNotContain("kick dropped", World.Since(mark));
             EngineLoop.Run(1.5f);
@@ -142,12 +141,6 @@ namespace Spellmender.Tests
         {
             return string.Join("\n", mods.Split('\n').Select(line => line.Split('\t')).Where(f => f[0] != guid || value != null)
                 .Select(f => string.Join("\t", f[0] == guid ? f.Select((c, i) => i == column ? value : c) : f)));
-        }
-
-        internal static void Press(KeyCode key)
-        {
-            UnityInput.Press(key);
-            EngineLoop.Frame();
         }
     }
 }

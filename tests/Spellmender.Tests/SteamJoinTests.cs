@@ -87,12 +87,12 @@ namespace Spellmender.Tests
         public void InALobbyJoinGameIsShownAndTheInviteKeyInvites()
         {
             int mark = World.Mark();
-            ModSyncTests.Press(KeyCode.F8);
+            World.Press(KeyCode.F8);
             Assert.Contains("Invite key: not in a lobby.", World.Since(mark));
             BootstrapManager.instance.CurrentLobbyID = 71;
             ShowMenu(false);
             Assert.Equal("+connect_lobby 71", LocalSteam.RichPresence["connect"]);
-            ModSyncTests.Press(KeyCode.F8);
+            World.Press(KeyCode.F8);
             Assert.Equal(71UL, LocalSteam.InviteDialogLobby);
             ShowMenu(true);
             Assert.Empty(LocalSteam.RichPresence);

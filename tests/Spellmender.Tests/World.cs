@@ -52,6 +52,13 @@ namespace Spellmender.Tests
             get { return log.Text(0); }
         }
 
+        /// <summary>Presses the key and runs the frame in which it is down.</summary>
+        public static void Press(KeyCode key)
+        {
+            BepInEx.UnityInput.Press(key);
+            EngineLoop.Frame();
+        }
+
         public static Assembly Plugin(string guid)
         {
             return Chainloader.PluginInfos[guid].Instance.GetType().Assembly;
