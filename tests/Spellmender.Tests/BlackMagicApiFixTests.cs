@@ -78,7 +78,8 @@ namespace Spellmender.Tests
             int mark = World.Mark();
 
             player.IsClientInitialized = true;
-            new GameObject("Other").AddComponent<PlayerMovement>().IsClientInitialized = true;
+            PlayerMovement other = new GameObject("Other").AddComponent<PlayerMovement>();
+            other.IsClientInitialized = true;
             page.CastSpellServer(player.gameObject, new Vector3(1, 2, 3), new Vector3(0, 0, 1), 2);
 
             string log = World.Since(mark);
@@ -89,7 +90,11 @@ namespace Spellmender.Tests
             Assert.Contains("[diag] modded spell spawned here, caster=Caster", log);
             Assert.Single(Regex.Matches(World.Log, "spawnable prefabs: "));
             Assert.Same(player.gameObject, ((object[])World.Type("test.oldspell", "OldSpell.Spell").GetField("Args").GetValue(null))[0]);
-            UnityEngine.Object.Destroy(scene);
+            // The players stay carriers for the relay until destroyed, so none outlives this test.
+            foreach (GameObject made in new[] { scene, prefab, player.gameObject, page.gameObject, other.gameObject })
+            {
+                UnityEngine.Object.Destroy(made);
+            }
             EngineLoop.Frame();
         }
 
