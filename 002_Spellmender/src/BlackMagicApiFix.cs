@@ -29,7 +29,7 @@ namespace Spellmender
         /// <summary>
         /// Diag also uses this as its log source.
         /// </summary>
-        internal static readonly ManualLogSource Log = Logger.CreateLogSource("BlackMagicAPI Fix");
+        internal static readonly ManualLogSource Log = BepInEx.Logging.Logger.CreateLogSource("BlackMagicAPI Fix");
 
         // The patch class that fails to apply; it is skipped.
         private const string FailingPatch = "BlackMagicAPI.Patches.Generation.PaperInteractPatch";
