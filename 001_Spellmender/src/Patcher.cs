@@ -119,8 +119,9 @@ public static class Patcher
     public static string PatchFile(string path, string[] searchDirs, string[] modPaths)
     {
         // The resolver searches the given folders plus the library's own folder, so referenced
-        // assemblies such as UnityEngine.CoreModule, which Apply resolves, can be found.
-        DefaultAssemblyResolver resolver = new DefaultAssemblyResolver();
+        // assemblies such as UnityEngine.CoreModule, which Apply resolves, can be found. It is
+        // disposed when PatchFile returns or throws, which closes the files it resolved.
+        using DefaultAssemblyResolver resolver = new DefaultAssemblyResolver();
         foreach (string dir in searchDirs) {
             resolver.AddSearchDirectory(dir);
         }
