@@ -368,8 +368,8 @@ public static class Patcher
 
         // The 3.x entry point is CastSpell with five parameters, the first of type PlayerMovement;
         // its second and third parameter types are reused below.
-        MethodDefinition threeArg = logic.Methods.FirstOrDefault(m => m.Name == "CastSpell" && m.Parameters.Count == 5 && m.Parameters[0].ParameterType.Name == "PlayerMovement");
-        if (threeArg == null || !threeArg.IsAbstract) {
+        MethodDefinition playerCast = logic.Methods.FirstOrDefault(m => m.Name == "CastSpell" && m.Parameters.Count == 5 && m.Parameters[0].ParameterType.Name == "PlayerMovement");
+        if (playerCast == null || !playerCast.IsAbstract) {
             return "CastSpell is not the 3.x abstract method, left as is";
         }
 
@@ -377,8 +377,8 @@ public static class Patcher
         MethodDefinition compatVersion = compat.Methods.FirstOrDefault(m => m.Name == "get_COMPATIBILITY_VERSION");
         // This is the first call to op_Equality inside CheckCompatibility; its target is reused
         // below for the version comparisons, and a body without it is treated as unknown.
-        Instruction opInequality = check == null ? null : check.Body.Instructions.FirstOrDefault(i => i.OpCode == OpCodes.Call && ((MethodReference)i.Operand).Name == "op_Equality");
-        if (compatVersion == null || opInequality == null) {
+        Instruction opEquality = check == null ? null : check.Body.Instructions.FirstOrDefault(i => i.OpCode == OpCodes.Call && ((MethodReference)i.Operand).Name == "op_Equality");
+        if (compatVersion == null || opEquality == null) {
             return "CompatibilityManager.CheckCompatibility is different, left as is";
         }
 
@@ -396,8 +396,8 @@ public static class Patcher
 
         // The page and vector types are taken from the existing 3.x signature rather than looked
         // up, so they match it exactly.
-        TypeReference page = threeArg.Parameters[1].ParameterType;
-        TypeReference vector3 = threeArg.Parameters[2].ParameterType;
+        TypeReference page = playerCast.Parameters[1].ParameterType;
+        TypeReference vector3 = playerCast.Parameters[2].ParameterType;
 
         // The old-style CastSpell with a GameObject instead of PlayerMovement; empty by default.
         MethodDefinition shorthand = new MethodDefinition("CastSpell", MethodAttributes.Public | MethodAttributes.NewSlot | MethodAttributes.Virtual | MethodAttributes.HideBySig, module.TypeSystem.Void);
@@ -420,26 +420,26 @@ public static class Patcher
         // Argument 2, the page, is skipped: arguments 0, 1, 3, 4 and 5 go on to the four-parameter
         // overload. Parameters[3] and Parameters[4] are arguments 4 and 5 because argument 0 is
         // this.
-        ILProcessor cwn = forwarder.Body.GetILProcessor();
-        cwn.Append(cwn.Create(OpCodes.Ldarg_0));
-        cwn.Append(cwn.Create(OpCodes.Ldarg_1));
-        cwn.Append(cwn.Create(OpCodes.Ldarg_3));
-        cwn.Append(cwn.Create(OpCodes.Ldarg_S, forwarder.Parameters[3]));
-        cwn.Append(cwn.Create(OpCodes.Ldarg_S, forwarder.Parameters[4]));
+        ILProcessor ilfw = forwarder.Body.GetILProcessor();
+        ilfw.Append(ilfw.Create(OpCodes.Ldarg_0));
+        ilfw.Append(ilfw.Create(OpCodes.Ldarg_1));
+        ilfw.Append(ilfw.Create(OpCodes.Ldarg_3));
+        ilfw.Append(ilfw.Create(OpCodes.Ldarg_S, forwarder.Parameters[3]));
+        ilfw.Append(ilfw.Create(OpCodes.Ldarg_S, forwarder.Parameters[4]));
         // Callvirt lets an old mod's override of the four-parameter overload run even when the
         // page overload is the one called.
-        cwn.Append(cwn.Create(OpCodes.Callvirt, shorthand));
-        cwn.Append(cwn.Create(OpCodes.Ret));
+        ilfw.Append(ilfw.Create(OpCodes.Callvirt, shorthand));
+        ilfw.Append(ilfw.Create(OpCodes.Ret));
         logic.Methods.Add(forwarder);
 
         // The 3.x CastSpell gets a body: call the old-style CastSpell with the player's GameObject,
         // then destroy the spell object after DisposeDelay seconds.
-        threeArg.IsAbstract = false;
-        threeArg.Body = new MethodBody(threeArg);
-        ILProcessor ilcs = threeArg.Body.GetILProcessor();
-        // Two branch targets are created first and appended later: notInPool loads null for the
+        playerCast.IsAbstract = false;
+        playerCast.Body = new MethodBody(playerCast);
+        ILProcessor ilcs = playerCast.Body.GetILProcessor();
+        // Two branch targets are created first and appended later: noPlayer loads null for the
         // player object, and afterPage continues with the page argument.
-        Instruction notInPool = ilcs.Create(OpCodes.Ldnull);
+        Instruction noPlayer = ilcs.Create(OpCodes.Ldnull);
         Instruction afterPage = ilcs.Create(OpCodes.Ldarg_2);
         // player != null ? player.gameObject : null
         ilcs.Append(ilcs.Create(OpCodes.Ldarg_0));
@@ -448,17 +448,17 @@ public static class Patcher
         ilcs.Append(ilcs.Create(OpCodes.Call, objectInequality));
         // The branch is taken when the player is null or destroyed, so get_gameObject is only
         // called on a live player.
-        ilcs.Append(ilcs.Create(OpCodes.Brfalse_S, notInPool));
+        ilcs.Append(ilcs.Create(OpCodes.Brfalse_S, noPlayer));
         ilcs.Append(ilcs.Create(OpCodes.Ldarg_1));
         ilcs.Append(ilcs.Create(OpCodes.Callvirt, componentGameObject));
         ilcs.Append(ilcs.Create(OpCodes.Br_S, afterPage));
-        ilcs.Append(notInPool);
+        ilcs.Append(noPlayer);
         ilcs.Append(afterPage);
         // The remaining arguments pass through unchanged: the spawn position in argument 3 and the
         // last two parameters in arguments 4 and 5.
         ilcs.Append(ilcs.Create(OpCodes.Ldarg_3));
-        ilcs.Append(ilcs.Create(OpCodes.Ldarg_S, threeArg.Parameters[3]));
-        ilcs.Append(ilcs.Create(OpCodes.Ldarg_S, threeArg.Parameters[4]));
+        ilcs.Append(ilcs.Create(OpCodes.Ldarg_S, playerCast.Parameters[3]));
+        ilcs.Append(ilcs.Create(OpCodes.Ldarg_S, playerCast.Parameters[4]));
         // Dispatch goes to the page overload, which a mod may override; by default it forwards to
         // the overload without the page.
         ilcs.Append(ilcs.Create(OpCodes.Callvirt, forwarder));
@@ -473,10 +473,10 @@ public static class Patcher
         ilcs.Append(ilcs.Create(OpCodes.Ret));
 
         // Which mod versions CheckCompatibility accepts
-        MethodReference objectMajor = (MethodReference)opInequality.Operand;
+        MethodReference versionEquality = (MethodReference)opEquality.Operand;
         // This is get_Major of the type the equality operator is declared on, used to read a
         // version's major number.
-        MethodReference compatMajor = module.ImportReference(objectMajor.DeclaringType.Resolve().Methods.Single(m => m.Name == "get_Major"));
+        MethodReference versionMajor = module.ImportReference(versionEquality.DeclaringType.Resolve().Methods.Single(m => m.Name == "get_Major"));
         // The old body is replaced whole; the new one returns 1 for accepted and 0 for rejected.
         check.Body = new MethodBody(check);
         ILProcessor ilcc = check.Body.GetILProcessor();
@@ -487,26 +487,26 @@ public static class Patcher
         // The getter is called without an instance, so the stack holds argument 0 and the current
         // version for the two-argument equality call.
         ilcc.Append(ilcc.Create(OpCodes.Call, compatVersion));
-        ilcc.Append(ilcc.Create(OpCodes.Call, objectMajor));
+        ilcc.Append(ilcc.Create(OpCodes.Call, versionEquality));
         ilcc.Append(ilcc.Create(OpCodes.Brtrue_S, accepted));
         // no version: rejected
         ilcc.Append(ilcc.Create(OpCodes.Ldarg_0));
         ilcc.Append(ilcc.Create(OpCodes.Ldnull));
-        ilcc.Append(ilcc.Create(OpCodes.Call, objectMajor));
+        ilcc.Append(ilcc.Create(OpCodes.Call, versionEquality));
         // Checking for null first keeps the get_Major calls below from running on a missing
         // version.
         ilcc.Append(ilcc.Create(OpCodes.Brtrue_S, rejected));
         // major version below 1: rejected
         ilcc.Append(ilcc.Create(OpCodes.Ldarg_0));
-        ilcc.Append(ilcc.Create(OpCodes.Callvirt, compatMajor));
+        ilcc.Append(ilcc.Create(OpCodes.Callvirt, versionMajor));
         ilcc.Append(ilcc.Create(OpCodes.Ldc_I4_1));
         // The comparison is between signed integers: major 0 jumps to rejected.
         ilcc.Append(ilcc.Create(OpCodes.Blt_S, rejected));
         // major version not below the current one: rejected; older major versions: accepted
         ilcc.Append(ilcc.Create(OpCodes.Ldarg_0));
-        ilcc.Append(ilcc.Create(OpCodes.Callvirt, compatMajor));
+        ilcc.Append(ilcc.Create(OpCodes.Callvirt, versionMajor));
         ilcc.Append(ilcc.Create(OpCodes.Call, compatVersion));
-        ilcc.Append(ilcc.Create(OpCodes.Callvirt, compatMajor));
+        ilcc.Append(ilcc.Create(OpCodes.Callvirt, versionMajor));
         // Worked example with a current major of 3: a mod version with major 2 gives 2 >= 3, which
         // is false, and falls through to accepted; a different version with major 3, or any
         // version with major 4, is rejected.
