@@ -213,16 +213,16 @@ namespace Spellmender
         private static void PatchServerCraft(Harmony harmony, Type patchType)
         {
             // A missing type, method or Prefix throws, and Install records that as a failed class.
-            MethodInfo target = AccessTools.DeclaredMethod(AccessTools.TypeByName("CraftingForge"), "ServerCraft", null, null);
-            serverCraftPrefix = AccessTools.DeclaredMethod(patchType, "Prefix", null, null);
+            MethodInfo target = AccessTools.DeclaredMethod(AccessTools.TypeByName("CraftingForge"), "ServerCraft");
+            serverCraftPrefix = AccessTools.DeclaredMethod(patchType, "Prefix");
             if (target == null || serverCraftPrefix == null)
             {
                 throw new Exception("CraftingForge.ServerCraft or the patch's Prefix is missing");
             }
-            HarmonyMethod guard = new HarmonyMethod(AccessTools.DeclaredMethod(typeof(BlackMagicApiFix), "ServerCraftGuard", null, null));
+            HarmonyMethod guard = new HarmonyMethod(AccessTools.DeclaredMethod(typeof(BlackMagicApiFix), "ServerCraftGuard"));
             // First priority puts the guard ahead of other prefixes on ServerCraft.
             guard.priority = Priority.First;
-            harmony.Patch(target, guard, null, null, null);
+            harmony.Patch(target, prefix: guard);
         }
 
         /// <summary>
@@ -247,18 +247,18 @@ namespace Spellmender
         private static void PatchSoupManController(Harmony harmony, Type patchType)
         {
             // The guard is a postfix on Awake, not on Start.
-            MethodInfo target = AccessTools.DeclaredMethod(AccessTools.TypeByName("SoupManController"), "Awake", null, null);
-            soupStartPostfix = AccessTools.DeclaredMethod(patchType, "Start_Postfix", null, null);
+            MethodInfo target = AccessTools.DeclaredMethod(AccessTools.TypeByName("SoupManController"), "Awake");
+            soupStartPostfix = AccessTools.DeclaredMethod(patchType, "Start_Postfix");
             Type soupManager = patchType.Assembly.GetType("BlackMagicAPI.Managers.SoupManager");
             soupMapping = soupManager == null ? null : AccessTools.Field(soupManager, "Mapping");
             if (target == null || soupStartPostfix == null || soupMapping == null)
             {
                 throw new Exception("SoupManController.Awake, Start_Postfix or SoupManager.Mapping is missing");
             }
-            HarmonyMethod guard = new HarmonyMethod(AccessTools.DeclaredMethod(typeof(BlackMagicApiFix), "SoupManControllerGuard", null, null));
+            HarmonyMethod guard = new HarmonyMethod(AccessTools.DeclaredMethod(typeof(BlackMagicApiFix), "SoupManControllerGuard"));
             // Runs before other postfixes on Awake.
             guard.priority = Priority.First;
-            harmony.Patch(target, null, guard, null, null);
+            harmony.Patch(target, postfix: guard);
         }
 
         private static void SoupManControllerGuard(object __instance)
