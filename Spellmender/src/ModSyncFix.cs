@@ -513,9 +513,9 @@ namespace Spellmender
                 (them.Tag == "all" ? missingThere : optionalThere).Add(them.Name);
             }
 
-            var them_ = withHost ? "the host (" + name + ")" : name;
-            var their = withHost ? "the host" : name;
-            var They = withHost ? "The host" : name;
+            var peerInFull = withHost ? "the host (" + name + ")" : name;
+            var peer = withHost ? "the host" : name;
+            var peerCapitalized = withHost ? "The host" : name;
             // Only required-mod gaps, version differences and file differences count as a
             // mismatch; untagged mods only add a note.
             var hasIssues = missingHere.Count + missingThere.Count + version.Count + content.Count > 0;
@@ -535,17 +535,17 @@ namespace Spellmender
                     : name + " has the same mods as you."));
             else
             {
-                Show(3, "ModSync: mods differ from " + them_ + ".");
-                if (missingHere.Count > 0) Show(3, They + " is missing: " + List(missingHere));
+                Show(3, "ModSync: mods differ from " + peerInFull + ".");
+                if (missingHere.Count > 0) Show(3, peerCapitalized + " is missing: " + List(missingHere));
                 if (missingThere.Count > 0) Show(3, "You are missing: " + List(missingThere));
-                if (version.Count > 0) Show(3, "Versions (you / " + their + "): " + List(version));
+                if (version.Count > 0) Show(3, "Versions (you / " + peer + "): " + List(version));
                 if (content.Count > 0) Show(3, "Same version, different file: " + List(content));
             }
 
             // Untagged mods that only one side has are shown as a note, not as a mismatch.
             if (hasNotes)
                 Show(2, "Other mods (no modsync tag): "
-                    + (optionalHere.Count > 0 ? their + " is missing " + List(optionalHere) : "")
+                    + (optionalHere.Count > 0 ? peer + " is missing " + List(optionalHere) : "")
                     + (optionalHere.Count > 0 && optionalThere.Count > 0 ? "; " : "")
                     + (optionalThere.Count > 0 ? "you are missing " + List(optionalThere) : ""));
 

@@ -125,13 +125,13 @@ public class Plugin : BaseUnityPlugin
         // If the type or its Start method is missing, nothing ever sets IsSteamReady, and
         // SteamJoin falls back to its own ten-second wait.
         Type bootstrapManager = AccessTools.TypeByName("BootstrapManager");
-        MethodInfo statusSetter = bootstrapManager == null
+        MethodInfo bootstrapStart = bootstrapManager == null
             ? null
             : AccessTools.Method(bootstrapManager, "Start");
-        if (statusSetter != null)
+        if (bootstrapStart != null)
         {
             new Harmony(Guid).Patch(
-                original: statusSetter,
+                original: bootstrapStart,
                 postfix: new HarmonyMethod(AccessTools.Method(typeof(Plugin), nameof(AfterBootstrapStart))));
         }
         else

@@ -125,15 +125,15 @@ namespace Spellmender
             }
 
             // Logs of received messages.
-            var rcc = AccessTools.DeclaredMethod(type, "HandleCmd");
-            var crc = AccessTools.DeclaredMethod(type, "HandleRpc");
-            if (rcc != null)
+            var receiveCmd = AccessTools.DeclaredMethod(type, "HandleCmd");
+            var receiveRpc = AccessTools.DeclaredMethod(type, "HandleRpc");
+            if (receiveCmd != null)
             {
-                harmony.Patch(rcc, prefix: new HarmonyMethod(AccessTools.DeclaredMethod(typeof(FishRelay), "OnCmdReceived")));
+                harmony.Patch(receiveCmd, prefix: new HarmonyMethod(AccessTools.DeclaredMethod(typeof(FishRelay), "OnCmdReceived")));
             }
-            if (crc != null)
+            if (receiveRpc != null)
             {
-                harmony.Patch(crc, prefix: new HarmonyMethod(AccessTools.DeclaredMethod(typeof(FishRelay), "OnRpcReceived")));
+                harmony.Patch(receiveRpc, prefix: new HarmonyMethod(AccessTools.DeclaredMethod(typeof(FishRelay), "OnRpcReceived")));
             }
 
             // Unless FishUtilities has started its message setup, its own startup coroutine is run here.

@@ -28,7 +28,7 @@ public class SteamJoin : MonoBehaviour
     static readonly ManualLogSource log = BepInEx.Logging.Logger.CreateLogSource("Steam Join");
 
     Type menuType;
-    System.Reflection.PropertyInfo bootstrapInstance;
+    PropertyInfo bootstrapInstance;
     FieldInfo currentLobbyField;
     MethodInfo joinById;
 
@@ -151,9 +151,9 @@ public class SteamJoin : MonoBehaviour
             {
                 // Cleared before starting the coroutine, so the next poll does not start the same
                 // join again.
-                ulong l = pendingLobby;
+                ulong lobby = pendingLobby;
                 pendingLobby = 0;
-                StartCoroutine(Join(l));
+                StartCoroutine(Join(lobby));
             }
         }
 
